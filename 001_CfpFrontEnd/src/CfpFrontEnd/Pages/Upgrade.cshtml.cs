@@ -1,0 +1,40 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+using Serilog;
+
+using System.IO;
+using System.Threading.Tasks;
+
+namespace CfpFrontEnd.Pages;
+
+[RequestSizeLimit(100000000)]
+[IgnoreAntiforgeryToken]
+public class UpgradeModel : PageModel
+{
+    private readonly Microsoft.Extensions.Hosting.IHostEnvironment _environment;
+
+    public UpgradeModel(Microsoft.Extensions.Hosting.IHostEnvironment environment)
+    {
+        _environment = environment;
+    }
+
+    public RedirectResult OnGet() => Redirect("/");
+
+    [BindProperty] public IFormFile UpgradeFile { get; set; } = null!;
+
+    public async Task<RedirectResult> OnPost()
+    {
+        Log.Information($"Upgrade: POST");
+        var upgradePath = Path.Combine(_environment.ContentRootPath, "..", "CfpUpgrade.zip");
+        var markerFilePath = Path.Combine(_environment.ContentRootPath, "..", "CfpUpgradeMarker");
+        using (var file = new FileStream(upgradePath, FileMode.Create))
+        {
+            await UpgradeFile.CopyToAsync(file);
+        }
+        System.IO.File.Delete(markerFilePath);
+
+        return Redirect("/system");
+    }
+}
