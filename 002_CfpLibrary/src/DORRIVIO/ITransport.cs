@@ -12,6 +12,12 @@ namespace CfpLibrary.DORRIVIO
         Write = 1
     }
 
+    /// <summary>Kinds of transport, used as service keys.</summary>
+    public enum TransportType
+    {
+        Mash = 0
+    }
+
     /// <summary>
     /// Command channel to one subsystem.
     /// </summary>

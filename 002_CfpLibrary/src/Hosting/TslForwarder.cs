@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 
@@ -9,6 +10,7 @@ public class TslForwarder : BackgroundService
 {
     private const int _tslPort = 1081;
     private readonly EpsilonSystem _system;
+    private readonly string? _forwardTo;
 
     /// <summary>
     /// Binding the receive port in the field initialiser means construction fails if the port is
@@ -17,15 +19,17 @@ public class TslForwarder : BackgroundService
     private readonly UdpClient _udpReceiver = new(_tslPort);
     private readonly UdpClient _udpTransmitter = new();
 
-    public TslForwarder(EpsilonSystem system)
+    public TslForwarder(EpsilonSystem system, IConfiguration configuration)
     {
         _system = system;
+        _forwardTo = configuration["TslForwardTo"];
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // Packets are sent to the same port number on the IDU's address.
-        var iduEndpoint = new IPEndPoint(_system.Idu.IpAddress, _tslPort);
+        // Packets are sent to the same port number on the IDU's address, unless the setting
+        // names another endpoint.
+        var iduEndpoint = _forwardTo != null ? IPEndPoint.Parse(_forwardTo) : new IPEndPoint(_system.Idu.IpAddress, _tslPort);
         Log.Information("TSLForwarder: Starting forwarding to {Endpoint}", iduEndpoint);
         while (!stoppingToken.IsCancellationRequested)
         {

@@ -52,7 +52,7 @@ namespace CfpLibrary.Parameters
         public string MashPath { get; } = "";
         public bool RenderAsHtml { get; init; }
 
-        public CfpParameter(string tag, ParameterPage page, string label, DorrivioParameterGroup group, IReadOnlyList<ParameterOption> options)
+        public CfpParameter(string tag, ParameterPage page, string label, DorrivioParameterGroup group, params IReadOnlyList<ParameterOption> options)
         {
             Tag = tag;
             Page = page;
@@ -61,7 +61,7 @@ namespace CfpLibrary.Parameters
             Options = options;
             Type = ParameterType.List;
         }
-        public CfpParameter(string tag, string mashModule, string mashPath, ParameterPage page, string label, DorrivioParameterGroup group, IReadOnlyList<ParameterOption> options)
+        public CfpParameter(string tag, string mashModule, string mashPath, ParameterPage page, string label, DorrivioParameterGroup group, params IReadOnlyList<ParameterOption> options)
         {
             Tag = tag;
             MashModule = mashModule;

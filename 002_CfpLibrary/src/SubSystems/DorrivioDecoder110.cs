@@ -1,9 +1,8 @@
 using CfpLibrary.Alarms;
-using CfpLibrary.Diagnostics;
 using CfpLibrary.DORRIVIO;
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
-using CfpLibrary.Subsystems.Base;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using System.Net;

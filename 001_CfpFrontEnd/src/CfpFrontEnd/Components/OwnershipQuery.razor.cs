@@ -1,6 +1,5 @@
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
-using CfpLibrary.SubSystems.Indexing;
 using CfpFrontEnd.Tools;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

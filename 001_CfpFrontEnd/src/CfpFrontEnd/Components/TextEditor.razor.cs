@@ -21,7 +21,7 @@ namespace CfpFrontEnd.Components
         private string WorkingText { get; set; } = "";
         /// <summary>
         /// Numeric keys until OnParametersSet picks a set. Letter keys are used only for
-        /// SerialNumber parameters.
+        /// String parameters.
         /// </summary>
         private KeyDef[] _keys = KeyDef.NumKeys;
 
@@ -71,7 +71,7 @@ namespace CfpFrontEnd.Components
 
             if (editParameter != null)
             {
-                if (editParameter.Type == ParameterType.SerialNumber)
+                if (editParameter.Type == ParameterType.String)
                 {
                     _keys=KeyDef.LetterKeys;
                 }

@@ -1,7 +1,6 @@
 using CfpLibrary.Hardware;
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
-using CfpLibrary.SubSystems.Indexing;
 using CfpFrontEnd.Tools;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

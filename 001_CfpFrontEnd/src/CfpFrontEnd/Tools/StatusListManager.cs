@@ -12,16 +12,16 @@ class StatusListManager : ListManagerBase
     public StatusListManager(EpsilonSystem system)
     {
         _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Receiver, "Receiver"));
-        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.SignalLevel, "Signal Levels"));
-        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.SnrLevel, "SNR Levels"));
+        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.SignalStats, "Signal Levels"));
+        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.SNRStats, "SNR Levels"));
 
         if (system.SupervisorDevice.SeparateDecoderInstalled)
         {
-            _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Decoder, "Decoder"));
+            _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Decode, "Decoder"));
         }
 
         _pageEntries.Add(new StatusPageEntry(system, ParameterPage.CameraControl, "Camera Control"));
-        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Slot1, "Slot 1"));
-        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Slot2, "Slot 2"));
+        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Fibre1, "Slot 1"));
+        _pageEntries.Add(new StatusPageEntry(system, ParameterPage.Fibre2, "Slot 2"));
     }
 }

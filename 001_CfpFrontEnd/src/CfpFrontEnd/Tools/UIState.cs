@@ -53,7 +53,7 @@ public class UIState : IDisposable
 
         if (success)
         {
-            var result = PostEditResult.Default;
+            var result = PostEditResult.UpdateParameter;
             if (parameter.PostEditAction is { } action)
             {
                 // Check for a post-edit prompt
@@ -76,7 +76,7 @@ public class UIState : IDisposable
                 }
             }
 
-            if (result == PostEditResult.Default)
+            if (result == PostEditResult.UpdateParameter)
             {
                 parameter.SetValue(newValue);
             }
