@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using CfpLibrary.Hardware;
 using CfpLibrary.Hosting;
+using Microsoft.Extensions.Configuration;
 
 namespace CfpTests;
 
@@ -33,5 +36,25 @@ public class EpsilonSystemTests
 
         Assert.Equal("5", diversityMode.StringValue);
         Assert.Contains(system.ActiveAlarms, a => a.Description == "The decoder m50 or uhd licence is incorrect");
+    }
+
+    [Fact]
+    public async Task TslPacketsAreForwardedUnchanged()
+    {
+        using var idu = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var settings = new ConfigurationBuilder()
+            .AddInMemoryCollection([KeyValuePair.Create("TslForwardTo", idu.Client.LocalEndPoint!.ToString())])
+            .Build();
+        using var system = new EpsilonSystem(new HardwareManager(), TestContentRoot.Create());
+        using var forwarder = new TslForwarder(system, settings);
+        await forwarder.StartAsync(CancellationToken.None);
+        using var mixer = new UdpClient();
+        byte[] tally = [0x81, 0x31, .. "CAM 1           "u8];
+
+        await mixer.SendAsync(tally, new IPEndPoint(IPAddress.Loopback, 1081));
+
+        var forwarded = await idu.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(tally, forwarded.Buffer);
+        await forwarder.StopAsync(CancellationToken.None);
     }
 }

@@ -6,9 +6,14 @@ using CfpFrontEnd.Tools;
 using CfpLibrary.Hardware;
 using CfpLibrary.Hosting;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using RJCP.IO.Ports;
 
 namespace CfpTests;
 
@@ -23,11 +28,17 @@ public class FrontEndTests : BunitContext
     {
         var hardware = new HardwareManager();
         _system = new EpsilonSystem(hardware, TestContentRoot.Create());
-        Services.AddSingleton<IHardwareManager>(hardware);
-        Services.AddSingleton(_system);
-        Services.AddSingleton<ICfpApplication>(_system);
+        AddSystem(hardware, _system);
+        Services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = _system.ContentRootPath });
         Services.AddScoped<UIState>();
         JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    private void AddSystem(IHardwareManager hardware, EpsilonSystem system)
+    {
+        Services.AddSingleton(hardware);
+        Services.AddSingleton(system);
+        Services.AddSingleton<ICfpApplication>(system);
     }
 
     private IRenderedComponent<Routes> Open(string relativeUri)
@@ -38,6 +49,9 @@ public class FrontEndTests : BunitContext
 
     private static void Touch(IRenderedComponent<Routes> screen, string selector, string text) =>
         screen.FindAll(selector).First(e => e.TextContent.Trim() == text).PointerDown(new PointerEventArgs());
+
+    private static string PageTitle(IRenderedComponent<Routes> screen) =>
+        screen.Find(".title-trail > span:last-child").TextContent;
 
     private static void TouchRow(IRenderedComponent<Routes> screen, string label) =>
         screen.FindAll("button.config-row").First(e => e.QuerySelector(".config-label")!.TextContent == label)
@@ -138,6 +152,131 @@ public class FrontEndTests : BunitContext
     }
 
     [Fact]
+    public async Task HomeScreenShowsTheReceiverAndTheUnitName()
+    {
+        _system.SupervisorDevice.GetParameter("supunam").SetValue("Truck 4");
+        _system.ReceiverDevice.FrequencyParameter.SetValue("2450");
+        await _system.DoPeriodicUpdate();
+
+        var screen = Open("");
+
+        var rows = screen.FindAll(".home-list li").Select(li => li.TextContent).ToList();
+        Assert.Equal("2450 MHz", rows[0]);
+        Assert.Equal("Decode Fail", rows[2]);
+        Assert.Equal("Camera 0", rows[4]);
+        Assert.Equal("Truck 4", PageTitle(screen));
+    }
+
+    [Fact]
+    public void StatusPageShowsItsRowsAndMovesToTheNextPage()
+    {
+        var screen = Open("status/0");
+        Assert.Equal("Receiver", PageTitle(screen));
+        Assert.Contains(screen.FindAll(".config-label"), l => l.TextContent == "FEC Rate");
+
+        screen.Find("#page-next").PointerDown(new PointerEventArgs());
+
+        screen.WaitForAssertion(() => Assert.Equal("Signal Levels", PageTitle(screen)));
+        var labels = screen.FindAll(".config-label").Select(l => l.TextContent).ToList();
+        Assert.Contains("Input Level A", labels);
+        Assert.DoesNotContain("FEC Rate", labels);
+    }
+
+    [Fact]
+    public async Task OwnershipQueryHandsTheChangedValueToTheChosenOwner()
+    {
+        var diversityMode = _system.ReceiverDevice.GetParameter("divm");
+        var carrierMode = _system.ReceiverDevice.GetParameter("d4kc");
+        await _system.DoPeriodicUpdate();
+        var screen = Open("");
+        // A value the first tick set is left alone for ten seconds.
+        await Task.Delay(TimeSpan.FromSeconds(11));
+
+        _system.SupervisorDevice.GetParameter("supmode").SetOption(1);
+        await _system.DoPeriodicUpdate();
+
+        screen.WaitForAssertion(() => Assert.Contains("'Diversity Mode' has changed", screen.Find(".message-box").TextContent),
+            TimeSpan.FromSeconds(5));
+        Assert.StartsWith("ProRx", screen.Find(".message-box").TextContent);
+        Touch(screen, ".message-box button", "Front Panel");
+        await _system.DoPeriodicUpdate();
+        Assert.Equal("3", diversityMode.StringValue);
+        Assert.False(diversityMode.NeedsSaving);
+
+        screen.WaitForAssertion(() => Assert.Contains("'Carrier Mode' has changed", screen.Find(".message-box").TextContent),
+            TimeSpan.FromSeconds(5));
+        Touch(screen, ".message-box button", "ProRx");
+        await _system.DoPeriodicUpdate();
+        Assert.Equal("1", carrierMode.StringValue);
+        Assert.False(carrierMode.RaiseOwnershipQuery);
+    }
+
+    [Fact]
+    public void ScreenSaverShowsOnceItsMinuteHasRunOutAndATouchHidesIt()
+    {
+        _system.SupervisorDevice.GetParameter("screensave").SetOption(0);
+        var screen = Open("");
+        Assert.Empty(screen.FindAll(".screen-saver"));
+
+        screen.WaitForElement(".screen-saver", TimeSpan.FromSeconds(65)).PointerDown(new PointerEventArgs());
+
+        Assert.Empty(screen.FindAll(".screen-saver"));
+    }
+
+    [Fact]
+    public async Task LinksPageShowsAFailedSlotAsAbsentAndLinksOnlyInABrowser()
+    {
+        using var slot1 = new PtyDevice();
+        var hardware = new SilentSlot1Hardware(slot1);
+        using var system = new EpsilonSystem(hardware, TestContentRoot.Create());
+        AddSystem(hardware, system);
+        for (var tick = 0; tick < 3; tick++)
+        {
+            await system.DoPeriodicUpdate();
+        }
+
+        var panel = Open("networklinks");
+        Assert.Equal("Slot 1:Absent", Row(panel, "Slot 1").TextContent);
+        Assert.EndsWith(":5006/", Row(panel, "Slot 2").TextContent);
+        Assert.Empty(panel.FindAll(".system-info-list a, .log-link"));
+
+        var browser = Open("http://127.0.0.1/networklinks");
+        Assert.Equal("Slot 1:Absent", Row(browser, "Slot 1").TextContent);
+        Assert.Equal("http://127.0.0.1:5006/", Row(browser, "Slot 2").QuerySelector("a")!.GetAttribute("href"));
+        Assert.Equal("LOG FILE", browser.Find(".log-link").TextContent);
+    }
+
+    private static IElement Row(IRenderedComponent<Routes> screen, string label) =>
+        screen.FindAll(".system-info-list li").First(li => li.QuerySelector("label")!.TextContent == label + ":");
+
+    [Fact]
+    public async Task BarsShowTheDecoderPatternOnlyWhileHeld()
+    {
+        var source = _system.DecoderDevice.GetParameter("vsdio");
+        var screen = Open("preview");
+
+        Touch(screen, "button", "BARS");
+        await _system.DoPeriodicUpdate();
+        Assert.Equal("Pattern / Bars", source.DisplayValue);
+        Assert.False(source.NeedsSaving);
+
+        screen.FindAll("button").First(b => b.TextContent == "BARS").PointerUp(new PointerEventArgs());
+        await _system.DoPeriodicUpdate();
+        Assert.Equal("Decoder", source.DisplayValue);
+        Assert.False(source.NeedsSaving);
+    }
+
+    [Fact]
+    public void ConfigurationUploadInABrowserReachesTheParameters()
+    {
+        var screen = Open("http://127.0.0.1/filing");
+
+        screen.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText("Super.supunam,Truck 4", "Epsilon.config"));
+
+        screen.WaitForAssertion(() => Assert.Equal("Truck 4", _system.SupervisorDevice.GetParameter("supunam").StringValue));
+    }
+
+    [Fact]
     public async Task ConfigFileDownloadHoldsOwnerTagLines()
     {
         var download = (FileStreamResult)new ConfigFileModel(_system).OnGet();
@@ -148,9 +287,50 @@ public class FrontEndTests : BunitContext
         Assert.Equal("Epsilon.config", download.FileDownloadName);
     }
 
+    [Fact]
+    public void LogFileServesTheCurrentHoursLog()
+    {
+        var contentRoot = TestContentRoot.Create();
+        var log = Path.Combine(contentRoot, $"log{DateTime.Now:yyyyMMddHH}.txt");
+        File.WriteAllText(log, "started");
+
+        var download = (PhysicalFileResult)new LogFileModel(new HostingEnvironment { ContentRootPath = contentRoot }).OnGet();
+
+        Assert.Equal(log, download.FileName);
+        Assert.Equal("text/plain", download.ContentType);
+    }
+
+    [Fact]
+    public async Task UpgradeUploadIsStoredBesideTheContentRoot()
+    {
+        var contentRoot = TestContentRoot.Create();
+        var marker = Path.Combine(contentRoot, "..", "CfpUpgradeMarker");
+        File.WriteAllText(marker, "");
+        var upload = new MemoryStream("upgrade"u8.ToArray());
+        var model = new UpgradeModel(new HostingEnvironment { ContentRootPath = contentRoot })
+        {
+            UpgradeFile = new FormFile(upload, 0, upload.Length, "UpgradeFile", "CfpUpgrade.zip")
+        };
+
+        var answer = await model.OnPost();
+
+        Assert.Equal("/system", answer.Url);
+        Assert.Equal("upgrade", File.ReadAllText(Path.Combine(contentRoot, "..", "CfpUpgrade.zip")));
+        Assert.False(File.Exists(marker));
+    }
+
     protected override void Dispose(bool disposing)
     {
         _system.Dispose();
         base.Dispose(disposing);
     }
+}
+
+/// <summary>
+/// The board with a module on fibre slot 1's serial port that never answers.
+/// </summary>
+internal sealed class SilentSlot1Hardware(PtyDevice slot1) : HardwareManager, IHardwareManager
+{
+    public new SerialPortStream GetSerialPort(SerialPortId portId, int baud, int dataBits, Parity parity, StopBits stopbits, SerialPortMode mode) =>
+        portId == SerialPortId.Port4 ? slot1.OpenTransportEnd() : base.GetSerialPort(portId, baud, dataBits, parity, stopbits, mode)!;
 }
