@@ -47,8 +47,8 @@ public class FrontEndTests : BunitContext
         return Render<Routes>();
     }
 
-    private static void Touch(IRenderedComponent<Routes> screen, string selector, string text) =>
-        screen.FindAll(selector).First(e => e.TextContent.Trim() == text).PointerDown(new PointerEventArgs());
+    private static Task Touch(IRenderedComponent<Routes> screen, string selector, string text) =>
+        screen.FindAll(selector).First(e => e.TextContent.Trim() == text).PointerDownAsync(new PointerEventArgs());
 
     private static string PageTitle(IRenderedComponent<Routes> screen) =>
         screen.Find(".title-trail > span:last-child").TextContent;
@@ -198,29 +198,29 @@ public class FrontEndTests : BunitContext
         screen.WaitForAssertion(() => Assert.Contains("'Diversity Mode' has changed", screen.Find(".message-box").TextContent),
             TimeSpan.FromSeconds(5));
         Assert.StartsWith("ProRx", screen.Find(".message-box").TextContent);
-        Touch(screen, ".message-box button", "Front Panel");
+        await Touch(screen, ".message-box button", "Front Panel");
         await _system.DoPeriodicUpdate();
         Assert.Equal("3", diversityMode.StringValue);
         Assert.False(diversityMode.NeedsSaving);
 
         screen.WaitForAssertion(() => Assert.Contains("'Carrier Mode' has changed", screen.Find(".message-box").TextContent),
             TimeSpan.FromSeconds(5));
-        Touch(screen, ".message-box button", "ProRx");
+        await Touch(screen, ".message-box button", "ProRx");
         await _system.DoPeriodicUpdate();
         Assert.Equal("1", carrierMode.StringValue);
         Assert.False(carrierMode.RaiseOwnershipQuery);
     }
 
     [Fact]
-    public void ScreenSaverShowsOnceItsMinuteHasRunOutAndATouchHidesIt()
+    public async Task ScreenSaverShowsOnceItsMinuteHasRunOutAndATouchHidesIt()
     {
         _system.SupervisorDevice.GetParameter("screensave").SetOption(0);
         var screen = Open("");
         Assert.Empty(screen.FindAll(".screen-saver"));
 
-        screen.WaitForElement(".screen-saver", TimeSpan.FromSeconds(65)).PointerDown(new PointerEventArgs());
+        await screen.WaitForElement(".screen-saver", TimeSpan.FromSeconds(65)).PointerDownAsync(new PointerEventArgs());
 
-        Assert.Empty(screen.FindAll(".screen-saver"));
+        screen.WaitForAssertion(() => Assert.Empty(screen.FindAll(".screen-saver")));
     }
 
     [Fact]
@@ -255,12 +255,12 @@ public class FrontEndTests : BunitContext
         var source = _system.DecoderDevice.GetParameter("vsdio");
         var screen = Open("preview");
 
-        Touch(screen, "button", "BARS");
+        await Touch(screen, "button", "BARS");
         await _system.DoPeriodicUpdate();
         Assert.Equal("Pattern / Bars", source.DisplayValue);
         Assert.False(source.NeedsSaving);
 
-        screen.FindAll("button").First(b => b.TextContent == "BARS").PointerUp(new PointerEventArgs());
+        await screen.FindAll("button").First(b => b.TextContent == "BARS").PointerUpAsync(new PointerEventArgs());
         await _system.DoPeriodicUpdate();
         Assert.Equal("Decoder", source.DisplayValue);
         Assert.False(source.NeedsSaving);
