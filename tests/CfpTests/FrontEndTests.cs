@@ -290,11 +290,10 @@ public class FrontEndTests : BunitContext
     [Fact]
     public void LogFileServesTheCurrentHoursLog()
     {
-        var contentRoot = TestContentRoot.Create();
-        var log = Path.Combine(contentRoot, $"log{DateTime.Now:yyyyMMddHH}.txt");
+        var log = Path.Combine(_system.ContentRootPath, $"log{DateTime.Now:yyyyMMddHH}.txt");
         File.WriteAllText(log, "started");
 
-        var download = (PhysicalFileResult)new LogFileModel(new HostingEnvironment { ContentRootPath = contentRoot }).OnGet();
+        var download = (PhysicalFileResult)new LogFileModel(Services.GetRequiredService<IHostEnvironment>()).OnGet();
 
         Assert.Equal(log, download.FileName);
         Assert.Equal("text/plain", download.ContentType);
@@ -303,11 +302,10 @@ public class FrontEndTests : BunitContext
     [Fact]
     public async Task UpgradeUploadIsStoredBesideTheContentRoot()
     {
-        var contentRoot = TestContentRoot.Create();
-        var marker = Path.Combine(contentRoot, "..", "CfpUpgradeMarker");
+        var marker = Path.Combine(_system.ContentRootPath, "..", "CfpUpgradeMarker");
         File.WriteAllText(marker, "");
         var upload = new MemoryStream("upgrade"u8.ToArray());
-        var model = new UpgradeModel(new HostingEnvironment { ContentRootPath = contentRoot })
+        var model = new UpgradeModel(Services.GetRequiredService<IHostEnvironment>())
         {
             UpgradeFile = new FormFile(upload, 0, upload.Length, "UpgradeFile", "CfpUpgrade.zip")
         };
@@ -315,7 +313,7 @@ public class FrontEndTests : BunitContext
         var answer = await model.OnPost();
 
         Assert.Equal("/system", answer.Url);
-        Assert.Equal("upgrade", File.ReadAllText(Path.Combine(contentRoot, "..", "CfpUpgrade.zip")));
+        Assert.Equal("upgrade", File.ReadAllText(Path.Combine(_system.ContentRootPath, "..", "CfpUpgrade.zip")));
         Assert.False(File.Exists(marker));
     }
 
