@@ -1,3 +1,4 @@
+using System.Net;
 using AngleSharp.Dom;
 using Bunit;
 using CfpFrontEnd;
@@ -5,9 +6,11 @@ using CfpFrontEnd.Pages;
 using CfpFrontEnd.Tools;
 using CfpLibrary.Hardware;
 using CfpLibrary.Hosting;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,6 +80,16 @@ public class FrontEndTests : BunitContext
 
         Assert.Equal("EpsilonA", _system.SupervisorDevice.GetParameter("supunam").StringValue);
         Assert.Empty(screen.FindAll(".text-edit-grid"));
+
+        // After another key or a backspace, the same multi-tap key starts a new letter.
+        TouchRow(screen, "Unit Name");
+        Touch(screen, ".text-key-holder button", "2\nABC");
+        Touch(screen, ".text-key-holder button", "1");
+        Touch(screen, ".text-key-holder button", "2\nABC");
+        screen.Find("#text-edit-back").PointerDown(new PointerEventArgs());
+        Touch(screen, ".text-key-holder button", "2\nABC");
+        screen.Find(".text-edit-ok").PointerDown(new PointerEventArgs());
+        Assert.Equal("EpsilonAA1A", _system.SupervisorDevice.GetParameter("supunam").StringValue);
     }
 
     [Fact]
@@ -227,7 +240,7 @@ public class FrontEndTests : BunitContext
     public async Task LinksPageShowsAFailedSlotAsAbsentAndLinksOnlyInABrowser()
     {
         using var slot1 = new PtyDevice();
-        var hardware = new SilentSlot1Hardware(slot1);
+        var hardware = new PtyPortHardware(SerialPortId.Port4, slot1);
         using var system = new EpsilonSystem(hardware, TestContentRoot.Create());
         AddSystem(hardware, system);
         for (var tick = 0; tick < 3; tick++)
@@ -317,6 +330,26 @@ public class FrontEndTests : BunitContext
         Assert.False(File.Exists(marker));
     }
 
+    [Fact]
+    public async Task UpgradeWithoutTheFormsTokenIsRefused()
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = _system.ContentRootPath });
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddRazorPages().AddApplicationPart(typeof(UpgradeModel).Assembly);
+        await using var site = builder.Build();
+        site.MapRazorPages();
+        await site.StartAsync();
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Urls.First()) };
+        var package = Path.Combine(_system.ContentRootPath, "..", "CfpUpgrade.zip");
+        File.WriteAllText(package, "installed");
+
+        var answer = await browser.PostAsync("/Upgrade",
+            new MultipartFormDataContent { { new ByteArrayContent("other"u8.ToArray()), "UpgradeFile", "CfpUpgrade.zip" } });
+
+        Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
+        Assert.Equal("installed", File.ReadAllText(package));
+    }
+
     protected override void Dispose(bool disposing)
     {
         _system.Dispose();
@@ -325,10 +358,10 @@ public class FrontEndTests : BunitContext
 }
 
 /// <summary>
-/// The board with a module on fibre slot 1's serial port that never answers.
+/// The board with one serial port wired to a pseudo-terminal device.
 /// </summary>
-internal sealed class SilentSlot1Hardware(PtyDevice slot1) : HardwareManager, IHardwareManager
+internal sealed class PtyPortHardware(SerialPortId ptyPort, PtyDevice device) : HardwareManager, IHardwareManager
 {
     public new SerialPortStream GetSerialPort(SerialPortId portId, int baud, int dataBits, Parity parity, StopBits stopbits, SerialPortMode mode) =>
-        portId == SerialPortId.Port4 ? slot1.OpenTransportEnd() : base.GetSerialPort(portId, baud, dataBits, parity, stopbits, mode)!;
+        portId == ptyPort ? device.OpenTransportEnd() : base.GetSerialPort(portId, baud, dataBits, parity, stopbits, mode)!;
 }

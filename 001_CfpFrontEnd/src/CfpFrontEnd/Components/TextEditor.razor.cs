@@ -94,6 +94,8 @@ namespace CfpFrontEnd.Components
         {
 
             _lastKeypress = DateTime.UtcNow;
+            // The next press starts a new character, even on the key last used.
+            _activeKey = null;
 
             if (!string.IsNullOrEmpty(WorkingText))
             {
@@ -135,10 +137,12 @@ namespace CfpFrontEnd.Components
             }
             else
             {
-                // Single-character keys simply append their character.
+                // Single-character keys simply append their character, and end any multi-tap
+                // sequence.
                 if (key.Action.Length == 1)
                 {
                     _keySequenceIndex = 0; // not that it matters, not sequential
+                    _activeKey = null;
                 }
                 else
                 {

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace CfpFrontEnd.Pages;
 
 [RequestSizeLimit(100000000)]
-[IgnoreAntiforgeryToken]
+[ValidateAntiForgeryToken]
 public class UpgradeModel : PageModel
 {
     private readonly Microsoft.Extensions.Hosting.IHostEnvironment _environment;

@@ -127,7 +127,7 @@ public class UIState : IDisposable
 
     public event Func<Task>? OnChange;
 
-    public Task TriggerUpdate() => OnChange?.Invoke() ?? Task.CompletedTask;
+    public Task TriggerUpdate() => Task.WhenAll(OnChange?.GetInvocationList().Cast<Func<Task>>().Select(handler => handler()) ?? []);
 
     public bool RunningOnFrontPanel => _navManager.BaseUri.Contains("localhost", StringComparison.OrdinalIgnoreCase) && IsLinux;
 
