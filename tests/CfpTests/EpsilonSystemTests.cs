@@ -39,6 +39,36 @@ public class EpsilonSystemTests
     }
 
     [Fact]
+    public async Task ASubsystemFoundAfterTheFirstTickRaisesItsCommsAlarmWhenItFailsAgain()
+    {
+        using var iduPort = new PtyDevice();
+        using var system = new EpsilonSystem(new PtyPortHardware(SerialPortId.Port5, iduPort), TestContentRoot.Create());
+        // Three unanswered reads: the IDU is absent on the first tick.
+        for (var read = 0; read < 3; read++)
+        {
+            await Assert.ThrowsAsync<TimeoutException>(() => system.Idu.UpdateStatusParametersAsync());
+        }
+        await system.DoPeriodicUpdate();
+        Assert.False(system.Idu.IsPresent);
+
+        // The recovery probes find the IDU once it answers, five seconds after the start.
+        iduPort.Answer = line => line.TrimEnd('?');
+        for (var tick = 0; tick < 20 && !system.Idu.IsPresent; tick++)
+        {
+            await system.DoPeriodicUpdate();
+            await Task.Delay(500);
+        }
+        await system.DoPeriodicUpdate();
+
+        iduPort.Answer = _ => null;
+        for (var tick = 0; tick < 3 && system.Idu.IsPresent; tick++)
+        {
+            await system.DoPeriodicUpdate();
+        }
+        Assert.Contains(system.ActiveAlarms, a => a.Description == "Camera Control - internal comms failure");
+    }
+
+    [Fact]
     public async Task TslPacketsAreForwardedUnchanged()
     {
         using var idu = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));

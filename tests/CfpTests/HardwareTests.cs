@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using CfpLibrary.Hardware;
+using CfpLibrary.Utils;
 
 namespace CfpTests;
 
@@ -78,5 +79,31 @@ public class HardwareTests
             "interface wlan0",
             "static ip_address=10.2.2.2/24"
         ], File.ReadAllLines(path));
+    }
+
+    [Fact]
+    public async Task ProcessRunnerReportsEveryLineBeforeItEndsAndALaterCancelIsHarmless()
+    {
+        var lines = new OutputLines();
+        using var cancel = new CancellationTokenSource();
+
+        var exitCode = await ProcessRunner.RunAsync("seq", "1 20000", Path.GetTempPath(), lines, cancel.Token);
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal(20000, lines.Count);
+        Assert.Null(Record.Exception(cancel.Cancel));
+    }
+
+    private sealed class OutputLines : IProgress<ProcessProgress>
+    {
+        public int Count { get; private set; }
+
+        public void Report(ProcessProgress value)
+        {
+            if (value.Text != null)
+            {
+                Count++;
+            }
+        }
     }
 }

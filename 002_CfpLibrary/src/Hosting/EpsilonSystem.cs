@@ -16,6 +16,7 @@ public class EpsilonSystem : ICfpApplication, IDisposable
     private readonly List<ISubSystem> _subSystems = new();
     private readonly AlarmCollection _alarms = new();
     private bool _firstRead = true;
+    private readonly HashSet<ISubSystem> _initialised = new();
     private DateTime _nextRecoveryCheckAt = DateTime.UtcNow.AddSeconds(5);
     private readonly List<OwnedParameter> _configParameters = new();
     private readonly List<OwnedParameter> _statusParameters = new();
@@ -287,16 +288,19 @@ public class EpsilonSystem : ICfpApplication, IDisposable
         // Status is read before the supervisor poll and the writes, so decisions use fresh values.
         await UpdateStatusParameters();
         
-        // Subsystems are initialised only once, after their first status read. Only subsystems
-        // present at that moment are initialised.
+        // Subsystems are initialised only once, after their first status read while present, so
+        // one that the recovery probes find later is initialised on the tick after.
+        await ForEachPresentSubsystem(ss =>
+        {
+            if (_initialised.Add(ss))
+            {
+                ss.Initialise(this);
+            }
+            return Task.CompletedTask;
+        });
         if (_firstRead)
         {
             _firstRead = false;
-            await ForEachPresentSubsystem(ss =>
-            {
-                ss.Initialise(this);
-                return Task.CompletedTask;
-            });
             // The Peripheral5 port is exposed after the first read.
             _hardware.Ethernet.ExposeAndTagPorts(EthernetPortId.Peripheral5);
         }

@@ -52,4 +52,11 @@ public class TslForwarder : BackgroundService
             }
         }
     }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        _udpReceiver.Dispose();
+        _udpTransmitter.Dispose();
+    }
 }

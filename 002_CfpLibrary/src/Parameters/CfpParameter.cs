@@ -216,8 +216,8 @@ namespace CfpLibrary.Parameters
         }
 
         /// <summary>
-        /// Polling path: skipped while a save is pending so an unsent edit isn't lost; it does not
-        /// touch flags or slaves.
+        /// Polling path: skipped while a save is pending so an unsent edit isn't lost; it clears only
+        /// the load flag and does not touch slaves.
         /// </summary>
         public void LoadValue(string value)
         {
@@ -228,6 +228,7 @@ namespace CfpLibrary.Parameters
                 return;
             }
             SetValueInternal(value);
+            _flags &= ~ParameterControlFlags.LoadRequired;
         }
 
         public string StringValue => _stringValue;

@@ -74,9 +74,8 @@ public class CoreSubSystem : SubSystemBase
         await SetDefaultGateway(device);
         SetNetworkConfigFile(device);
         
-        // Resets the cache timer so the stale interface data is not refreshed at once, for up to
-        // 10 seconds.
-        _lastAddressInfoFetch = DateTime.UtcNow;
+        // Drops the cached interface data, so the next read shows the settings just applied.
+        _localAddressInfo = null;
     }
 
     private async Task SetNetAddress(string device)

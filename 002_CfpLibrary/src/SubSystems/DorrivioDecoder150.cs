@@ -65,7 +65,7 @@ public class DorrivioDecoder150(
             DorrivioParameterGroup.Status,
             new ParameterOption("4:0:0", "4:0:0"),
             new ParameterOption("4:2:0", "4:2:0"),
-            new ParameterOption("4.2.2", "4:2:2"),
+            new ParameterOption("4:2:2", "4:2:2"),
             new ParameterOption("unknown", "Unknown")),
 
         new CfpParameter("vgst", "genlock", "/input/state", ParameterPage.Decode, "Genlock State",

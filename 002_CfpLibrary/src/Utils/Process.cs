@@ -44,12 +44,17 @@ public class ProcessRunner
     }
 
     /// <returns>Process shell return code</returns>
-    private static Task<int> RunAsync(Process process, IProgress<ProcessProgress> progress, CancellationToken ct)
+    private static async Task<int> RunAsync(Process process, IProgress<ProcessProgress> progress, CancellationToken ct)
     {
         var tcs = new TaskCompletionSource<int>();
 
-        // Exited only fires because EnableRaisingEvents is set before Start.
-        process.Exited += (_, _) => tcs.TrySetResult(process.ExitCode);
+        // Exited only fires because EnableRaisingEvents is set before Start. WaitForExit lets the
+        // redirected output drain first, so every line is reported before the task completes.
+        process.Exited += (_, _) =>
+        {
+            process.WaitForExit();
+            tcs.TrySetResult(process.ExitCode);
+        };
         // A null Text marks the end of that stream, so receivers must allow for it.
         process.OutputDataReceived += (_, e) => progress.Report(new ProcessProgress { Error = false, Text = e.Data });
         process.ErrorDataReceived += (_, e) => progress.Report(new ProcessProgress { Error = true, Text = e.Data });
@@ -57,10 +62,11 @@ public class ProcessRunner
         process.EnableRaisingEvents = true;
             
         // Cancelling kills the process and cancels the task instead of waiting for the exit code.
-        ct.Register(() =>
+        // The registration ends with the run, so a later cancel touches neither.
+        using var registration = ct.Register(() =>
         {
             process.Kill();
-            tcs.SetCanceled();
+            tcs.TrySetCanceled();
         });
             
         process.Start();
@@ -68,6 +74,6 @@ public class ProcessRunner
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
             
-        return tcs.Task;
+        return await tcs.Task;
     }
 }
