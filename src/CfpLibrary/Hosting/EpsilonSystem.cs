@@ -32,9 +32,9 @@ public class EpsilonSystem : ICfpApplication, IDisposable
         // read their type parameters from it.
         AddCoreDevice(hardware);
         AddEpsilonSupervisor();
-        // The receiver's port is opened here but handed to the IDU later, not to the receiver,
-        // which opens Port1 for itself.
-        var receiverSerialPort = hardware.GetSerialPort(SerialPortId.Port5, 115200, 8, Parity.None, StopBits.One, SerialPortMode.RS232);
+        // The IDU's port is opened here and handed to the IDU once the other subsystems are added;
+        // the receiver opens Port1 for itself.
+        var iduSerialPort = hardware.GetSerialPort(SerialPortId.Port5, 115200, 8, Parity.None, StopBits.One, SerialPortMode.RS232);
         AddReceiver(hardware);
         SerialPortStream decoderPort;
         // A decoder type of 1 selects the 150 model with the framed transport at 115200 baud; any
@@ -51,7 +51,7 @@ public class EpsilonSystem : ICfpApplication, IDisposable
         }
         var fibreModules = 2;
         AddFibreModules(fibreModules, SerialPortId.Port4, SerialPortId.Port6);
-        AddIdu(receiverSerialPort);
+        AddIdu(iduSerialPort);
         // Parameters are collated only after every subsystem has been added; a subsystem added
         // later would be absent from both lists.
         CollateParameters();
@@ -165,7 +165,7 @@ public class EpsilonSystem : ICfpApplication, IDisposable
     {
         var t = BuildMashTransport("B150", decoderPort);
         t.EnableTrace = false;
-        var decoder = new DorrivioDecoder150(t, new IPAddress(new byte[] { 10, 87, 68, 2 })) { WebInterfacePort = 5002, WebProtocol = "https"}; ;
+        var decoder = new DorrivioDecoder150(t, new IPAddress(new byte[] { 10, 87, 68, 2 })) { WebInterfacePort = 5002, WebProtocol = "https"};
         decoder.TraceOn = false;
         DecoderDevice = decoder;
         _subSystems.Add(DecoderDevice);
@@ -181,31 +181,31 @@ public class EpsilonSystem : ICfpApplication, IDisposable
     }
 
     /// <summary>
-    /// Each supervisor parameter drives four receiver parameters. The old and new groups are wired
-    /// separately.
+    /// Each supervisor parameter drives four receiver parameters. The LO frequency and LO side
+    /// groups are wired separately.
     /// </summary>
     private void WireUpSlaveParameters()
     {
-        var oldSup1Slave = SupervisorDevice.GetParameter("suplo1");
-        oldSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlfa"));
-        oldSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlfb"));
-        oldSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlfg"));
-        oldSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlfh"));
-        var oldSup2Slave = SupervisorDevice.GetParameter("suplo2");
-        oldSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlfc"));
-        oldSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlfd"));
-        oldSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlfe"));
-        oldSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlff"));
-        var newSup1Slave = SupervisorDevice.GetParameter("supside1");
-        newSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlsa"));
-        newSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlsb"));
-        newSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlsg"));
-        newSup1Slave.AddSlave(ReceiverDevice.GetParameter("dlsh"));
-        var newSup2Slave = SupervisorDevice.GetParameter("supside2");
-        newSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlsc"));
-        newSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlsd"));
-        newSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlse"));
-        newSup2Slave.AddSlave(ReceiverDevice.GetParameter("dlsf"));
+        var loFrequency1 = SupervisorDevice.GetParameter("suplo1");
+        loFrequency1.AddSlave(ReceiverDevice.GetParameter("dlfa"));
+        loFrequency1.AddSlave(ReceiverDevice.GetParameter("dlfb"));
+        loFrequency1.AddSlave(ReceiverDevice.GetParameter("dlfg"));
+        loFrequency1.AddSlave(ReceiverDevice.GetParameter("dlfh"));
+        var loFrequency2 = SupervisorDevice.GetParameter("suplo2");
+        loFrequency2.AddSlave(ReceiverDevice.GetParameter("dlfc"));
+        loFrequency2.AddSlave(ReceiverDevice.GetParameter("dlfd"));
+        loFrequency2.AddSlave(ReceiverDevice.GetParameter("dlfe"));
+        loFrequency2.AddSlave(ReceiverDevice.GetParameter("dlff"));
+        var loSide1 = SupervisorDevice.GetParameter("supside1");
+        loSide1.AddSlave(ReceiverDevice.GetParameter("dlsa"));
+        loSide1.AddSlave(ReceiverDevice.GetParameter("dlsb"));
+        loSide1.AddSlave(ReceiverDevice.GetParameter("dlsg"));
+        loSide1.AddSlave(ReceiverDevice.GetParameter("dlsh"));
+        var loSide2 = SupervisorDevice.GetParameter("supside2");
+        loSide2.AddSlave(ReceiverDevice.GetParameter("dlsc"));
+        loSide2.AddSlave(ReceiverDevice.GetParameter("dlsd"));
+        loSide2.AddSlave(ReceiverDevice.GetParameter("dlse"));
+        loSide2.AddSlave(ReceiverDevice.GetParameter("dlsf"));
     }
 
     public IduSubSystem Idu { get; private set; }

@@ -8,7 +8,7 @@ namespace CfpLibrary.Hosting;
 
 public class TslForwarder : BackgroundService
 {
-    private const int _tslPort = 1081;
+    private const int TslPort = 1081;
     private readonly EpsilonSystem _system;
     private readonly string? _forwardTo;
 
@@ -16,7 +16,7 @@ public class TslForwarder : BackgroundService
     /// Binding the receive port in the field initialiser means construction fails if the port is
     /// already in use.
     /// </summary>
-    private readonly UdpClient _udpReceiver = new(_tslPort);
+    private readonly UdpClient _udpReceiver = new(TslPort);
     private readonly UdpClient _udpTransmitter = new();
 
     public TslForwarder(EpsilonSystem system, IConfiguration configuration)
@@ -29,7 +29,7 @@ public class TslForwarder : BackgroundService
     {
         // Packets are sent to the same port number on the IDU's address, unless the setting
         // names another endpoint.
-        var iduEndpoint = _forwardTo != null ? IPEndPoint.Parse(_forwardTo) : new IPEndPoint(_system.Idu.IpAddress, _tslPort);
+        var iduEndpoint = _forwardTo != null ? IPEndPoint.Parse(_forwardTo) : new IPEndPoint(_system.Idu.IpAddress, TslPort);
         Log.Information("TSLForwarder: Starting forwarding to {Endpoint}", iduEndpoint);
         while (!stoppingToken.IsCancellationRequested)
         {

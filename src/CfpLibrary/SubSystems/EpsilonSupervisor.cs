@@ -176,16 +176,16 @@ namespace CfpLibrary.SubSystems
             rfofModule.GetParameter("tiag").RequireValue("10.87.68.7");
         }
 
-        private void UpdateLOSettings(ISubSystem proRx)
+        private void UpdateLOSettings(ISubSystem receiver)
         {
-            if (proRx is ReceiverD380)
+            if (receiver is ReceiverD380)
             {
-                proRx.GetParameter("iloe").RequireValue("manual"); // Internal/External LO
-                proRx.GetParameter("glnb").RequireValue("9V");
+                receiver.GetParameter("iloe").RequireValue("manual"); // Internal/External LO
+                receiver.GetParameter("glnb").RequireValue("9V");
             }
             else
             {
-                proRx.GetParameter("iloe").RequireValue("1"); // Internal/External LO
+                receiver.GetParameter("iloe").RequireValue("1"); // Internal/External LO
             }
 
             // The LO frequency and side values are checked against their slave parameters on every
@@ -196,49 +196,49 @@ namespace CfpLibrary.SubSystems
             GetParameter("supside2").CheckSlaveParameters();
         }
 
-        private void RequireCommonSettings(ISubSystem proRx, ISubSystem decoder)
+        private void RequireCommonSettings(ISubSystem receiver, ISubSystem decoder)
         {
             // The D380 returns early and skips the upconverter and dcp settings. The decoder input
             // is still set on both paths.
-            if (proRx is ReceiverD380)
+            if (receiver is ReceiverD380)
             {
                 decoder.GetParameter("dsel").RequireValue("1"); // Input
                 return;
             }
 
-            proRx.GetParameter("umod").RequireValue("1"); // Upconv mode
-            proRx.GetParameter("dcp1").RequireValue("0");
-            proRx.GetParameter("dcp2").RequireValue("0");
+            receiver.GetParameter("umod").RequireValue("1"); // Upconv mode
+            receiver.GetParameter("dcp1").RequireValue("0");
+            receiver.GetParameter("dcp2").RequireValue("0");
             decoder.GetParameter("dsel").RequireValue("1"); // Input
         }
 
-        private void ConfigureForSinglePed(ISubSystem proRx, int diversityWays)
+        private void ConfigureForSinglePed(ISubSystem receiver, int diversityWays)
         {
-            if (proRx is ReceiverD380)
+            if (receiver is ReceiverD380)
             {
                 // Single-pedestal on the D380 is one d4kc choice whatever diversityWays is, so 8
                 // and 4 ways give the same setting.
-                proRx.GetParameter("d4kc").RequireValue("dvbt1x8");
+                receiver.GetParameter("d4kc").RequireValue("dvbt1x8");
                 return;
             }
 
-            proRx.GetParameter("d4ke").RequireValue("0");
-            proRx.GetParameter("d4kc").RequireValue("0");
+            receiver.GetParameter("d4ke").RequireValue("0");
+            receiver.GetParameter("d4kc").RequireValue("0");
             // 8 ways maps to divm "3". Any other value, 4 included, maps to "1".
-            proRx.GetParameter("divm").RequireValue(diversityWays == 8 ? "3" : "1");
+            receiver.GetParameter("divm").RequireValue(diversityWays == 8 ? "3" : "1");
         }
 
-        private void ConfigureForDualPed(ISubSystem proRx)
+        private void ConfigureForDualPed(ISubSystem receiver)
         {
-            if (proRx is ReceiverD380)
+            if (receiver is ReceiverD380)
             {
-                proRx.GetParameter("d4kc").RequireValue("dvbt1x4dp");
+                receiver.GetParameter("d4kc").RequireValue("dvbt1x4dp");
                 return;
             }
 
-            proRx.GetParameter("d4ke").RequireValue("1");
-            proRx.GetParameter("d4kc").RequireValue("1");
-            proRx.GetParameter("divm").RequireValue("5");
+            receiver.GetParameter("d4ke").RequireValue("1");
+            receiver.GetParameter("d4kc").RequireValue("1");
+            receiver.GetParameter("divm").RequireValue("5");
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using CfpLibrary.Alarms;
+using CfpLibrary.DORRIVIO;
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
 using Serilog;
@@ -59,7 +60,7 @@ public class IduSubSystem : ConnectedSubSystem
     /// Building the config list here assigns the MemberNotNull fields before any post-change
     /// handler can run.
     /// </summary>
-    public IduSubSystem(DORRIVIO.ITransport transport, IPAddress ipAddress) : base(transport, ipAddress)
+    public IduSubSystem(ITransport transport, IPAddress ipAddress) : base(transport, ipAddress)
     {
         ConfigParameters = BuildConfigParameters();
     }
@@ -105,16 +106,16 @@ public class IduSubSystem : ConnectedSubSystem
     private void EnablePanasonicPortOptions(CameraManufacturer manufacturer)
     {
         // The Panasonic port fields are hidden for every make except PanStudio.
-        var enable = manufacturer is not CameraManufacturer.PanStudio;
-        GetParameter("tpp0").Hidden = enable;
-        GetParameter("tpr0").Hidden = enable;
+        var hide = manufacturer is not CameraManufacturer.PanStudio;
+        GetParameter("tpp0").Hidden = hide;
+        GetParameter("tpr0").Hidden = hide;
     }
 
     private void EnableMSUOption(CameraManufacturer manufacturer)
     {
         // The MSU address is shown only when the make is Sony.
-        var enable = manufacturer is not CameraManufacturer.Sony;
-        GetParameter("tims").Hidden = enable;
+        var hide = manufacturer is not CameraManufacturer.Sony;
+        GetParameter("tims").Hidden = hide;
     }
 
     private void EnableBidirOption(CameraCapabilities capabilities)
@@ -328,11 +329,11 @@ public class IduSubSystem : ConnectedSubSystem
         {
             Log.Information("IduWrite: {Tag} : {Value}", p.Tag, p.TransmitValue);
             // Writes are awaited one at a time in list order.
-            await _transport.SendCommandAsync(DORRIVIO.CommandDirection.Write, p.Tag, p.TransmitValue);
+            await _transport.SendCommandAsync(CommandDirection.Write, p.Tag, p.TransmitValue);
         }
 
         //save the changes
-        await _transport.SendCommandAsync(DORRIVIO.CommandDirection.Write, "tsav", "1");
+        await _transport.SendCommandAsync(CommandDirection.Write, "tsav", "1");
 
         // Flags clear only after every write and the tsav save complete. An exception leaves them
         // set, so the next call sends them all again.

@@ -208,10 +208,10 @@ namespace CfpLibrary.SubSystems
             var levelTag = channelIndex == 0 ? "fdb1" : "fdb2";
             // The level is parsed into the numeric value on load even though the row is a string
             // type, so FloatValue is usable here; unparsable text reads as 0 dBm, about 84%.
-            var dBmString = GetParameter(levelTag).FloatValue;
+            var levelDbm = GetParameter(levelTag).FloatValue;
             const double minPower = -11;
             const double maxPower = 2;
-            var percentagePower = (dBmString - minPower) / (maxPower - minPower);
+            var percentagePower = (levelDbm - minPower) / (maxPower - minPower);
             // The cast truncates, so 99.9% shows as 99.
             var barValue = (int)(Math.Max(0, Math.Min(1, percentagePower)) * 100);
             return barValue;
