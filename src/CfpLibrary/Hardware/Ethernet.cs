@@ -75,7 +75,7 @@ public class Ethernet
     }
 
     /// <summary>
-    /// Low level porttocol route for writing a register
+    /// Low level protocol route for writing a register
     /// </summary>
     /// <param name="portId"></param>
     /// <param name="address"></param>

@@ -110,7 +110,7 @@ namespace CfpLibrary.Parameters
         {
             // The text is stored unchanged; unparsable text leaves the numeric value at 0 because
             // TryParse writes 0 on failure.
-            ArgumentNullException.ThrowIfNull(newValue, nameof(newValue));
+            ArgumentNullException.ThrowIfNull(newValue);
             var changed = _stringValue != newValue;
             _stringValue = newValue;
             _ = double.TryParse(newValue, out _numericValue);
@@ -299,7 +299,7 @@ namespace CfpLibrary.Parameters
 
         public void SetOwnedByCfp()
         {
-            // Removing 0x4 indicates the cfp is master
+            // Clearing the ownership query marks the cfp as master
             _flags &= ~ParameterControlFlags.RaiseOwnershipQuery;
             _ownership = ParameterOwnership.CfpIsMaster;
         }

@@ -17,7 +17,6 @@ internal class CameraCapabilities
     /// </summary>
     static string ManufacturerName(CameraManufacturer mfg)
     {
-        # pragma warning disable CS8603, CS8524
         string name = mfg.ToString();
         var enumType = typeof(CameraManufacturer);
         var memberInfo = enumType.GetMember(name).Single();

@@ -154,11 +154,10 @@ public class CoreSubSystem : SubSystemBase
 
     private void SetNetworkConfigFile(string device)
     {
-        // The '!' assumes all three parameters hold valid addresses; a null here would fail inside
-        // WriteNetworkConfig.
-        IPAddress addr = GetParameter("coreaddr").IpAddressValue!;
-        IPAddress mask = GetParameter("coremask").IpAddressValue!;
-        IPAddress gw = GetParameter("coregate").IpAddressValue!;
+        // A parameter that does not hold a valid address gives IPAddress.Any.
+        IPAddress addr = GetParameter("coreaddr").IpAddressValue;
+        IPAddress mask = GetParameter("coremask").IpAddressValue;
+        IPAddress gw = GetParameter("coregate").IpAddressValue;
 
         // Off Linux the config is written to the temp folder instead.
         var path = HardwareManager.IsLinux

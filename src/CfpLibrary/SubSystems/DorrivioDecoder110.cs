@@ -3,14 +3,10 @@ using CfpLibrary.DORRIVIO;
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Serilog;
 using System.Net;
-using System.Text.Json;
 
 namespace CfpLibrary.SubSystems;
-
-using static SubSystemBase;
 
 /// <summary>
 /// Decoder driver that talks to the unit through the keyed Mash transport and keeps all writable

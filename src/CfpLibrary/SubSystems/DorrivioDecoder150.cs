@@ -3,7 +3,6 @@ using CfpLibrary.DORRIVIO;
 using CfpLibrary.Hosting;
 using CfpLibrary.Parameters;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Serilog;
 using System.Net;
 
@@ -224,9 +223,6 @@ public class DorrivioDecoder150(
         });
     }
 
-#pragma warning disable S1172 // Unused method parameters should be removed
-#pragma warning disable RCS1163 // Unused parameter
-#pragma warning disable IDE0060 // Remove unused parameter
 	/// <summary>
 	/// Every writable setting is in the Global group, so the Config write has nothing to do.
 	/// </summary>
@@ -249,7 +245,5 @@ public class DorrivioDecoder150(
     }
 
     protected override async Task DoParameterReadAsync(IList<CfpParameter> parameters) => await _mashHelper.ReadMashParameters(parameters);
-#pragma warning restore RCS1163 // Unused parameter
-#pragma warning restore S1172
     #endregion
 }

@@ -196,7 +196,7 @@ public class ProRx : DorrivioReceiver
             // When a separate decoder is installed, every Decode-page status entry is filtered
             // out, so "eli1", "vlk1" and "geni" are neither shown nor read; a new array is built
             // on each get, so callers never modify _statusParameters through it.
-            return this.SeparateDecoderInstalled ? 
+            return SeparateDecoderInstalled ? 
                 _statusParameters.Where(p => p.Page != ParameterPage.Decode).ToArray() : 
                 _statusParameters;
         }
