@@ -40,7 +40,7 @@ namespace CfpFrontEnd.Components
         /// These read the receiver parameters on every render, so values follow the device on each
         /// update, not only when parameters change.
         /// </summary>
-        private String SnrL { get { return GetSnr(ChannelL).ToString(); } }
+        private string SnrL { get { return GetSnr(ChannelL).ToString(); } }
         private string SnrU { get { return GetSnr(ChannelU).ToString(); } }
 
         private string LabelL { get { return "L"; }}

@@ -64,8 +64,8 @@ namespace CfpFrontEnd.Pages
 
         private async Task ResetDecoder()
         {
-            if (EpsilonSystem.DecoderDevice is DorrivioDecoder150 ddd)
-                await ddd.ResetUnit();
+            if (EpsilonSystem.DecoderDevice is DorrivioDecoder150 decoder)
+                await decoder.ResetUnit();
         }
 
         protected override async Task OnInitializedAsync()

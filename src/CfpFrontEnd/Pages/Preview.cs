@@ -89,8 +89,8 @@ namespace CfpFrontEnd.Pages
         {
             // Only a DorrivioDecoder150 gets the "vsdio" option set (1 = bars, 0 = normal). Any
             // other decoder is left untouched.
-            if (EpsilonSystem.DecoderDevice is DorrivioDecoder150 dec150)
-                EpsilonSystem.DecoderDevice.GetParameter("vsdio").SetOption(enableBars ? 1 : 0);
+            if (EpsilonSystem.DecoderDevice is DorrivioDecoder150 decoder)
+                decoder.GetParameter("vsdio").SetOption(enableBars ? 1 : 0);
         }
 
         public override void Dispose()

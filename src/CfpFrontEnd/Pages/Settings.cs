@@ -20,7 +20,7 @@ namespace CfpFrontEnd.Pages
         [Inject]
         private EpsilonSystem EpsilonSystem { get; set; }
         [Inject]
-        private Tools.UIState UIState { get; set; }
+        private UIState UIState { get; set; }
 
         /// <summary>
         /// Placeholder so the list view never gets null before OnInitialized builds the real
@@ -41,7 +41,7 @@ namespace CfpFrontEnd.Pages
             NavigationManager.NavigateTo($"/settings/{newPageNumber}", newPageNumber == PageNumber);
         }
 
-        //the state of the UI only change when a new parameter is selected so tell teh UI to refresh when we return from the editor panel
+        //the state of the UI only changes when a new parameter is selected so tell the UI to refresh when we return from the editor panel
         private Task EditorClosed()
         {
             // Nothing to do here: invoking an EventCallback created with this component as

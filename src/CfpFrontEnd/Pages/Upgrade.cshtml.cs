@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.Extensions.Hosting;
 
 using Serilog;
 
@@ -13,9 +14,9 @@ namespace CfpFrontEnd.Pages;
 [ValidateAntiForgeryToken]
 public class UpgradeModel : PageModel
 {
-    private readonly Microsoft.Extensions.Hosting.IHostEnvironment _environment;
+    private readonly IHostEnvironment _environment;
 
-    public UpgradeModel(Microsoft.Extensions.Hosting.IHostEnvironment environment)
+    public UpgradeModel(IHostEnvironment environment)
     {
         _environment = environment;
     }
@@ -26,7 +27,7 @@ public class UpgradeModel : PageModel
 
     public async Task<RedirectResult> OnPost()
     {
-        Log.Information($"Upgrade: POST");
+        Log.Information("Upgrade: POST");
         var upgradePath = Path.Combine(_environment.ContentRootPath, "..", "CfpUpgrade.zip");
         var markerFilePath = Path.Combine(_environment.ContentRootPath, "..", "CfpUpgradeMarker");
         using (var file = new FileStream(upgradePath, FileMode.Create))

@@ -83,10 +83,10 @@ public class UIState : IDisposable
         }
 
         CurrentEditParameter = null;
-        _editComplete!.SetResult(success);
+        _editComplete.SetResult(success);
     }
 
-    public Task<bool> WhenEditFinished() => _editComplete!.Task;
+    public Task<bool> WhenEditFinished() => _editComplete.Task;
 
     public void ResetScreenSaverTimer()
     {
