@@ -51,9 +51,10 @@ public class EpsilonSystemTests
         await system.DoPeriodicUpdate();
         Assert.False(system.Idu.IsPresent);
 
-        // The recovery probes find the IDU once it answers, five seconds after the start.
+        // The recovery probes, five seconds after the start and every ten seconds after that,
+        // find the IDU once it answers; a slow start can put the first probe before the answer.
         iduPort.Answer = line => line.TrimEnd('?');
-        for (var tick = 0; tick < 20 && !system.Idu.IsPresent; tick++)
+        for (var tick = 0; tick < 40 && !system.Idu.IsPresent; tick++)
         {
             await system.DoPeriodicUpdate();
             await Task.Delay(500);
