@@ -18,7 +18,7 @@ namespace CfpLibrary.SubSystems
 
         public string Message(CfpParameter parameter, string newValue)
         {
-            return $"Do you want to try applying this frequency to your transmitter?";
+            return "Do you want to try applying this frequency to your transmitter?";
         }
 
         public MessageBoxButtons MessageButtons => MessageBoxButtons.YesNo;
