@@ -24,7 +24,7 @@ public class UIState : IDisposable
     private TaskCompletionSource<bool> _editComplete = new();
     private readonly System.Threading.Timer _timer;
     private int _updateCount = 0;
-    private DateTime _nextActivityAt;
+    private DateTime _screenSaverDueAt;
 
     public string PageTitle { get; private set; } = "Unknown";
 
@@ -93,10 +93,10 @@ public class UIState : IDisposable
         var timeout = _system.SupervisorDevice.GetParameter("screensave").IntValue;
         switch (timeout)
         {
-            case 0: _nextActivityAt = DateTime.UtcNow + TimeSpan.FromMinutes(1); break;
-            case 1: _nextActivityAt = DateTime.UtcNow + TimeSpan.FromMinutes(5); break;
-            case 2: _nextActivityAt = DateTime.UtcNow + TimeSpan.FromMinutes(10); break;
-            default: _nextActivityAt = DateTime.UtcNow + TimeSpan.FromMinutes(1000); break;
+            case 0: _screenSaverDueAt = DateTime.UtcNow + TimeSpan.FromMinutes(1); break;
+            case 1: _screenSaverDueAt = DateTime.UtcNow + TimeSpan.FromMinutes(5); break;
+            case 2: _screenSaverDueAt = DateTime.UtcNow + TimeSpan.FromMinutes(10); break;
+            default: _screenSaverDueAt = DateTime.UtcNow + TimeSpan.FromMinutes(1000); break;
         }
     }
 
@@ -153,7 +153,7 @@ public class UIState : IDisposable
 
     public void Dispose() => _timer.Dispose();
 
-    public bool ScreenSaverActive => DateTime.UtcNow >= _nextActivityAt && RunningOnFrontPanel;
+    public bool ScreenSaverActive => DateTime.UtcNow >= _screenSaverDueAt && RunningOnFrontPanel;
 
     public void ClearOwnershipQuery() => OwnershipQueryParameter = null;
 
